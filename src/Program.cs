@@ -21,6 +21,33 @@ internal static class Program
     }
 }
 
+/// <summary>
+/// The startup settings that .NET 6 and later generate for Windows Forms, which net48 lacks.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
+
+internal static class TextBoxExtensions
+{
+    extension(System.Windows.Forms.TextBox textBox)
+    {
+        /// <summary>
+        /// TextBox.PlaceholderText is missing from net48 and Mono, so the hint shows as the box's
+        /// tooltip instead.
+        /// </summary>
+        public string PlaceholderText
+        {
+            set => new System.Windows.Forms.ToolTip().SetToolTip(textBox, value);
+        }
+    }
+}
+
 internal static class InstallerTheme
 {
     public static readonly Color Header = Color.FromArgb(12, 18, 44);
@@ -278,7 +305,7 @@ internal sealed class InstallerWizardForm : System.Windows.Forms.Form
         _steps.ResumeLayout();
     }
 
-    private static void StyleButton(System.Windows.Forms.Button button, bool primary)
+    internal static void StyleButton(System.Windows.Forms.Button button, bool primary)
     {
         button.Height = 32;
         button.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
@@ -316,6 +343,16 @@ internal abstract class WizardPage : System.Windows.Forms.UserControl
         // is added after the description to appear above it.
         Controls.Add(label);
         Controls.Add(heading);
+    }
+
+    /// <summary>
+    /// The content that a page adds after the heading and description goes to the back of the
+    /// z-order, so it docks last and sits below them.
+    /// </summary>
+    protected override void OnControlAdded(System.Windows.Forms.ControlEventArgs e)
+    {
+        base.OnControlAdded(e);
+        if (Controls.Count > 2) Controls.SetChildIndex(e.Control, 0);
     }
 
     public virtual void LoadOptions()
@@ -607,5 +644,319 @@ internal sealed class UninstallOptionsPage : WizardPage
             _confirmation.Clear();
             _removeExistingBackups.Checked = false;
         }
+    }
+}
+
+internal sealed class AppPoolPage : WizardPage
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.RadioButton _builtIn = new() { Text = "Built-in ApplicationPoolIdentity (recommended)", AutoSize = true, Checked = true };
+    private readonly System.Windows.Forms.RadioButton _custom = new() { Text = "Custom account", AutoSize = true };
+    private readonly System.Windows.Forms.TextBox _userName = TextBox();
+    private readonly System.Windows.Forms.TextBox _password = TextBox(password: true);
+
+    public AppPoolPage(InstallerOptions options) : base("Application pool identity", "The IIS application pool runs TelnoRix under this identity, which also gets modify rights on the TelnoRix folders.")
+    {
+        _options = options;
+        var table = FormTable();
+        AddRow(table, "Identity", _builtIn);
+        AddRow(table, "", _custom);
+        AddRow(table, "User name", _userName);
+        AddRow(table, "Password", _password);
+        Controls.Add(table);
+        _custom.CheckedChanged += (_, _) => SyncState();
+    }
+
+    public override void LoadOptions()
+    {
+        _custom.Checked = _options.UseCustomAppPoolIdentity;
+        _builtIn.Checked = !_options.UseCustomAppPoolIdentity;
+        _userName.Text = _options.AppPoolUserName;
+        _password.Text = _options.AppPoolPassword;
+        SyncState();
+    }
+
+    public override bool ShouldShow(InstallerOptions options) => options.Mode == InstallMode.Clean;
+
+    public override bool ValidatePage(out string message)
+    {
+        _options.UseCustomAppPoolIdentity = _custom.Checked;
+        _options.AppPoolUserName = _userName.Text.Trim();
+        _options.AppPoolPassword = _password.Text;
+        if (_custom.Checked && (string.IsNullOrWhiteSpace(_options.AppPoolUserName) || string.IsNullOrEmpty(_options.AppPoolPassword)))
+        {
+            message = "A custom account needs a user name and a password.";
+            return false;
+        }
+
+        message = string.Empty;
+        return true;
+    }
+
+    private void SyncState()
+    {
+        _userName.Enabled = _custom.Checked;
+        _password.Enabled = _custom.Checked;
+    }
+}
+
+internal sealed class LdapPage : WizardPage
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.CheckBox _enabled = new() { Text = "Use LDAP sign-in", AutoSize = true };
+    private readonly System.Windows.Forms.TextBox _server = TextBox();
+    private readonly System.Windows.Forms.NumericUpDown _port = new() { Minimum = 1, Maximum = 65535, Width = 120 };
+    private readonly System.Windows.Forms.TextBox _baseDn = TextBox();
+
+    public LdapPage(InstallerOptions options) : base("LDAP", "Optionally let users sign in to TelnoRix with their directory accounts.")
+    {
+        _options = options;
+        var table = FormTable();
+        AddRow(table, "Sign-in", _enabled);
+        AddRow(table, "LDAP server", _server);
+        AddRow(table, "Port", _port);
+        AddRow(table, "Base DN", _baseDn);
+        Controls.Add(table);
+    }
+
+    public override void LoadOptions()
+    {
+        _enabled.Checked = _options.UseLdap;
+        _server.Text = _options.LdapServer;
+        _port.Value = Math.Clamp(_options.LdapPort, (int)_port.Minimum, (int)_port.Maximum);
+        _baseDn.Text = _options.LdapBaseDn;
+    }
+
+    public override bool ShouldShow(InstallerOptions options) => options.Mode == InstallMode.Clean;
+
+    public override bool ValidatePage(out string message)
+    {
+        _options.UseLdap = _enabled.Checked;
+        _options.LdapServer = _server.Text.Trim();
+        _options.LdapPort = (int)_port.Value;
+        _options.LdapBaseDn = _baseDn.Text.Trim();
+        if (_options.UseLdap && (string.IsNullOrWhiteSpace(_options.LdapServer) || string.IsNullOrWhiteSpace(_options.LdapBaseDn)))
+        {
+            message = "LDAP sign-in needs a server and a base DN.";
+            return false;
+        }
+
+        message = string.Empty;
+        return true;
+    }
+}
+
+internal sealed class EmailPage : WizardPage
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.CheckBox _enabled = new() { Text = "Send email alerts", AutoSize = true };
+    private readonly System.Windows.Forms.TextBox _server = TextBox();
+    private readonly System.Windows.Forms.NumericUpDown _port = new() { Minimum = 1, Maximum = 65535, Width = 120 };
+    private readonly System.Windows.Forms.TextBox _sender = TextBox();
+    private readonly System.Windows.Forms.TextBox _recipients = TextBox();
+
+    public EmailPage(InstallerOptions options) : base("Email alerts", "Optionally send TelnoRix alerts through an Exchange or SMTP server.")
+    {
+        _options = options;
+        var table = FormTable();
+        AddRow(table, "Alerts", _enabled);
+        AddRow(table, "Exchange/SMTP server", _server);
+        AddRow(table, "Port", _port);
+        AddRow(table, "Sender address", _sender);
+        AddRow(table, "Recipients", _recipients);
+        Controls.Add(table);
+    }
+
+    public override void LoadOptions()
+    {
+        _enabled.Checked = _options.SendEmailAlerts;
+        _server.Text = _options.SmtpServer;
+        _port.Value = Math.Clamp(_options.SmtpPort, (int)_port.Minimum, (int)_port.Maximum);
+        _sender.Text = _options.EmailSender;
+        _recipients.Text = _options.EmailRecipients;
+    }
+
+    public override bool ShouldShow(InstallerOptions options) => options.Mode == InstallMode.Clean;
+
+    public override bool ValidatePage(out string message)
+    {
+        _options.SendEmailAlerts = _enabled.Checked;
+        _options.SmtpServer = _server.Text.Trim();
+        _options.SmtpPort = (int)_port.Value;
+        _options.EmailSender = _sender.Text.Trim();
+        _options.EmailRecipients = _recipients.Text.Trim();
+        if (_options.SendEmailAlerts && (string.IsNullOrWhiteSpace(_options.SmtpServer) || string.IsNullOrWhiteSpace(_options.EmailSender) || string.IsNullOrWhiteSpace(_options.EmailRecipients)))
+        {
+            message = "Email alerts need a server, a sender address, and recipients.";
+            return false;
+        }
+
+        message = string.Empty;
+        return true;
+    }
+}
+
+internal sealed class DatabasePage : WizardPage
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.TextBox _databasePath = TextBox();
+    private readonly System.Windows.Forms.Button _browse = new() { Text = "Browse...", AutoSize = true };
+
+    public DatabasePage(InstallerOptions options) : base("Database", "TelnoRix keeps its data in a SQLite database file, which need not exist yet.")
+    {
+        _options = options;
+        var table = FormTable();
+        AddRow(table, "Database file", _databasePath);
+        AddRow(table, "", _browse);
+        Controls.Add(table);
+        _browse.Click += (_, _) => Browse();
+    }
+
+    /// <summary>
+    /// Until a database file is chosen, the page offers App_Data\TelnoRix.db under the install path.
+    /// </summary>
+    public override void LoadOptions()
+    {
+        _databasePath.Text = string.IsNullOrWhiteSpace(_options.DatabasePath)
+            ? Path.Combine(_options.InstallPath, "App_Data", "TelnoRix.db")
+            : _options.DatabasePath;
+    }
+
+    public override bool ShouldShow(InstallerOptions options) => options.Mode == InstallMode.Clean;
+
+    public override bool ValidatePage(out string message)
+    {
+        _options.DatabasePath = _databasePath.Text.Trim();
+        if (string.IsNullOrWhiteSpace(_options.DatabasePath))
+        {
+            message = "The database file is required.";
+            return false;
+        }
+
+        message = string.Empty;
+        return true;
+    }
+
+    private void Browse()
+    {
+        using var dialog = new WinFormsOpenFileDialog { Filter = "SQLite database (*.db)|*.db|All files (*.*)|*.*", CheckFileExists = false };
+        if (dialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK) _databasePath.Text = dialog.FileName;
+    }
+}
+
+internal sealed class SummaryPage : WizardPage
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.TextBox _summary = new() { Multiline = true, ReadOnly = true, ScrollBars = System.Windows.Forms.ScrollBars.Vertical, Width = 540, Height = 250, BackColor = InstallerTheme.Surface, BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle };
+
+    public SummaryPage(InstallerOptions options) : base("Ready to install", "Check what the installer will do. Use Back to change a value.")
+    {
+        _options = options;
+        var table = FormTable();
+        AddFullWidthRow(table, _summary);
+        Controls.Add(table);
+    }
+
+    /// <summary>
+    /// Describes the chosen mode with the values entered; the app-pool password is never shown.
+    /// </summary>
+    public override void LoadOptions()
+    {
+        var o = _options;
+        string[] lines = o.Mode switch
+        {
+            InstallMode.Upgrade =>
+            [
+                $"Upgrade TelnoRix in {o.InstallPath}.",
+                $"The application pool {o.AppPoolName} is stopped, the new files are copied over the install folder, and the pool is started again.",
+                "appsettings.json, web.config, the database, logs, branding, LDAP, Exchange, and the app-pool identity are kept.",
+                $"Scripts directory: {o.ScriptsDirectory}"
+            ],
+            InstallMode.Uninstall =>
+            [
+                $"Uninstall TelnoRix from {o.InstallPath}.",
+                o.UninstallNoBackup ? "No backup is made." : "A safety backup of the install folder is made first, in TelnoRix-Backups beside it.",
+                $"The IIS site {o.SiteName}, the application pool {o.AppPoolName}, the installed package, and the install folder are removed.",
+                o.UninstallRemoveScriptsDirectory ? $"The scripts directory {o.ScriptsDirectory} is deleted." : $"The scripts directory {o.ScriptsDirectory} is kept.",
+                o.UninstallRemoveBackupRoot ? "Existing TelnoRix backup folders are deleted." : "Existing TelnoRix backup folders are kept."
+            ],
+            _ =>
+            [
+                $"Clean installation into {o.InstallPath}.",
+                $"IIS site {o.SiteName} on HTTP port {o.HttpPort}, application pool {o.AppPoolName} running as {(o.UseCustomAppPoolIdentity ? o.AppPoolUserName : "ApplicationPoolIdentity")}.",
+                $"Scripts directory: {o.ScriptsDirectory}",
+                o.UseLdap ? $"LDAP sign-in: {o.LdapServer}:{o.LdapPort}, base DN {o.LdapBaseDn}" : "LDAP sign-in: off",
+                o.SendEmailAlerts ? $"Email alerts: {o.SmtpServer}:{o.SmtpPort} from {o.EmailSender} to {o.EmailRecipients}" : "Email alerts: off",
+                $"Database: {o.DatabasePath}"
+            ]
+        };
+        _summary.Text = string.Join(Environment.NewLine, lines);
+    }
+}
+
+/// <summary>
+/// Runs the chosen mode off the UI thread and shows each step; Close is enabled once it ends.
+/// </summary>
+internal sealed class InstallProgressForm : System.Windows.Forms.Form
+{
+    private readonly InstallerOptions _options;
+    private readonly System.Windows.Forms.ProgressBar _progress = new() { Dock = System.Windows.Forms.DockStyle.Top, Height = 22, Style = System.Windows.Forms.ProgressBarStyle.Marquee };
+    private readonly System.Windows.Forms.TextBox _log = new() { Dock = System.Windows.Forms.DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = System.Windows.Forms.ScrollBars.Both, BackColor = InstallerTheme.Surface, ForeColor = InstallerTheme.Text };
+    private readonly System.Windows.Forms.Button _closeButton = new() { Text = "Close", Width = 90, Enabled = false };
+
+    public InstallProgressForm(InstallerOptions options)
+    {
+        _options = options;
+        Text = "TelnoRix Installer";
+        Icon = InstallerAssets.LoadIcon();
+        StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+        Size = new Size(760, 480);
+        Font = new Font("Segoe UI", 9F);
+        BackColor = InstallerTheme.AppBackground;
+        Padding = new System.Windows.Forms.Padding(14);
+
+        var footer = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Bottom, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Height = 46, Padding = new System.Windows.Forms.Padding(0, 10, 0, 0) };
+        InstallerWizardForm.StyleButton(_closeButton, true);
+        footer.Controls.Add(_closeButton);
+        Controls.Add(_log);
+        Controls.Add(_progress);
+        Controls.Add(footer);
+        _closeButton.Click += (_, _) => Close();
+    }
+
+    protected override async void OnShown(EventArgs e)
+    {
+        base.OnShown(e);
+        try
+        {
+            await Task.Run(() => InstallerDeployment.Run(_options, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app"), AppendLog));
+            AppendLog("Finished successfully.");
+        }
+        catch (Exception ex)
+        {
+            AppendLog($"Failed: {ex.Message}");
+        }
+
+        _progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
+        _progress.Value = _progress.Maximum;
+        _closeButton.Enabled = true;
+    }
+
+    // The window stays open until the work has ended, so the run is never cut off half way.
+    protected override void OnFormClosing(System.Windows.Forms.FormClosingEventArgs e)
+    {
+        e.Cancel = !_closeButton.Enabled;
+        base.OnFormClosing(e);
+    }
+
+    private void AppendLog(string line)
+    {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new Action<string>(AppendLog), line);
+            return;
+        }
+
+        _log.AppendText(line + Environment.NewLine);
     }
 }
