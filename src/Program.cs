@@ -495,6 +495,7 @@ internal sealed class IisPage : WizardPage
     private readonly System.Windows.Forms.Label _upgradeHint = new()
     {
         AutoSize = false,
+        Dock = System.Windows.Forms.DockStyle.Fill,
         Height = 54,
         Text = "Upgrade mode uses these detected installation values and preserves appsettings.json, web.config, database, logs, branding, LDAP, Exchange, and the current IIS app-pool identity.",
         ForeColor = InstallerTheme.Muted,
@@ -901,7 +902,7 @@ internal sealed class InstallProgressForm : System.Windows.Forms.Form
 {
     private readonly InstallerOptions _options;
     private readonly System.Windows.Forms.ProgressBar _progress = new() { Dock = System.Windows.Forms.DockStyle.Top, Height = 22, Style = System.Windows.Forms.ProgressBarStyle.Marquee };
-    private readonly System.Windows.Forms.TextBox _log = new() { Dock = System.Windows.Forms.DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = System.Windows.Forms.ScrollBars.Both, BackColor = InstallerTheme.Surface, ForeColor = InstallerTheme.Text };
+    private readonly System.Windows.Forms.TextBox _log = new() { Dock = System.Windows.Forms.DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = System.Windows.Forms.ScrollBars.Vertical, BackColor = InstallerTheme.Surface, ForeColor = InstallerTheme.Text };
     private readonly System.Windows.Forms.Button _closeButton = new() { Text = "Close", Width = 90, Enabled = false };
 
     public InstallProgressForm(InstallerOptions options)
