@@ -16,6 +16,7 @@ public sealed class DeploymentTests : IDisposable
 
     public DeploymentTests()
     {
+        Registry.LocalMachine.DeleteSubKeyTree(@"Software\TelnoRix", false);
         _package = Path.Combine(_root, "package");
         Directory.CreateDirectory(Path.Combine(_package, "App_Data"));
         File.WriteAllText(Path.Combine(_package, "TelnoRix.dll"), "v1");
@@ -114,7 +115,6 @@ public sealed class DeploymentTests : IDisposable
         var failing = Path.Combine(_root, "failing");
         Directory.CreateDirectory(failing);
         File.WriteAllText(Path.Combine(failing, "icacls.exe"), "#!/bin/sh\necho access denied\nexit 5\n");
-        Registry.LocalMachine.CreateSubKey(@"Software\TelnoRix")!.Dispose();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", failing + Path.PathSeparator + path);
         try
@@ -124,7 +124,7 @@ public sealed class DeploymentTests : IDisposable
 
             Assert.Contains("exit code 5", error.Message);
             Assert.Contains("access denied", _log);
-            Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\TelnoRix")?.GetValue("InstallPath"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\TelnoRix"));
         }
         finally
         {

@@ -91,6 +91,7 @@ public sealed class PageTests
     [Fact]
     public void OnlyACleanInstallAsksForIdentityLdapEmailAndDatabase()
     {
+        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\TelnoRix", false);
         var options = InstallerOptions.CreateDefault();
         WizardPage[] pages = [new ModePage(options), new IisPage(options), new UninstallOptionsPage(options), new AppPoolPage(options), new LdapPage(options), new EmailPage(options), new DatabasePage(options), new SummaryPage(options)];
         string Shown(InstallMode mode)
