@@ -43,7 +43,7 @@ internal static class TextBoxExtensions
         /// </summary>
         public string PlaceholderText
         {
-            set => new System.Windows.Forms.ToolTip().SetToolTip(textBox, value);
+            set => new System.Windows.Forms.ToolTip { ShowAlways = true }.SetToolTip(textBox, value);
         }
     }
 }
@@ -584,6 +584,7 @@ internal sealed class UninstallOptionsPage : WizardPage
     private readonly System.Windows.Forms.Label _warning = new()
     {
         AutoSize = false,
+        Dock = System.Windows.Forms.DockStyle.Fill,
         Height = 74,
         Text = "Warning: complete removal is irreversible. It deletes the IIS application files and can remove scripts and existing backups. The SQLite database will not be recoverable unless you already copied it elsewhere.",
         ForeColor = Color.FromArgb(150, 55, 25),
