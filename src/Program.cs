@@ -84,7 +84,8 @@ internal static class InstallerAssets
     {
         // The resource name must match the embedded manifest name exactly. When no resource is
         // found, a 96x96 accent-coloured placeholder is drawn instead.
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("telnorix-logo.png");
+        // The stream stays open, because the bitmap reads from it for as long as it lives.
+        var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("telnorix-logo.png");
         if (stream is not null) return new Bitmap(stream);
 
         var fallback = new Bitmap(96, 96);
@@ -277,7 +278,13 @@ internal sealed class InstallerWizardForm : System.Windows.Forms.Form
     private void RenderSteps()
     {
         _steps.SuspendLayout();
+        var oldLabels = _steps.Controls.Cast<System.Windows.Forms.Control>().ToList();
         _steps.Controls.Clear();
+        foreach (var oldLabel in oldLabels)
+        {
+            oldLabel.Font.Dispose();
+            oldLabel.Dispose();
+        }
         var stepNumber = 1;
         for (var i = 0; i < _pages.Count; i++)
         {

@@ -14,8 +14,12 @@ public sealed class PageTests
     public void IisPageRequiresEveryFieldAndStoresTrimmedValues()
     {
         var options = InstallerOptions.CreateDefault();
-        var page = new IisPage(options);
+        var page = new IisPage(options) { Size = new System.Drawing.Size(600, 500) };
         var boxes = Find<TextBox>(page);
+
+        page.PerformLayout();
+        var heading = page.Controls.OfType<Label>().Single(label => label.Text == "IIS and folders");
+        Assert.True(page.Controls.OfType<TableLayoutPanel>().Single().Top > heading.Bottom);
 
         boxes[0].Text = "  ";
         Assert.Contains("required", Refusal(page));
