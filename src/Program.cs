@@ -1,12 +1,5 @@
 using System.Drawing;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Xml.Linq;
-using Microsoft.Win32;
-using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinFormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 
 namespace TelnoRix.Installer;
