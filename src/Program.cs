@@ -188,7 +188,7 @@ internal sealed class InstallerWizardForm : System.Windows.Forms.Form
         {
             next = Math.Clamp(next + offset, 0, _pages.Count - 1);
         }
-        while (next is not 0 && next != _pages.Count - 1 && !_pages[next].ShouldShow(_options) && next > 0 && next < _pages.Count - 1);
+        while (next > 0 && next < _pages.Count - 1 && !_pages[next].ShouldShow(_options));
 
         ShowPage(next);
     }
